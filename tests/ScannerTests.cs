@@ -155,9 +155,11 @@ namespace DravaTro.Tests
         public void ReportRunsEveryStepAndTakesHighestLevel()
         {
             List<int> percents = new List<int>();
-            Scanner s = new Scanner(delegate(string name, int percent) { percents.Add(percent); });
+            string last = null;
+            Scanner s = new Scanner(delegate(string name, int percent) { percents.Add(percent); last = name; });
             s.Run();
             Assert.Equal(new int[] { 5, 15, 25, 60, 72, 80, 90, 96, 100 }, percents);
+            Assert.Equal("Gotowe", last);
             Assert.Equal(s.Findings.Max(f => f.Level), s.Verdict());
         }
 
