@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -199,9 +198,9 @@ namespace DravaTro.Tests
         [Fact]
         public void GameMemoryIsScannedForCheatStrings()
         {
-            string mods = Dir("game/mods");
+            string gameDir = Dir("game"), mods = Dir("game/mods");
             File.WriteAllText(Path.Combine(mods, "cheat.bin"), "net/wurstclient/Main.class KillAura AimAssist TriggerBot");
-            Process game = StartGame(Dir("game"), "");
+            Process game = StartGame(gameDir, "");
             Scanner s = ScanUntil(x => Has(x, 2, "Pamięć", "\"net/wurstclient\" (Wurst)"));
             Assert.True(Has(s, 2, "Pamięć", "W pamięci gry znaleziono ciąg \"net/wurstclient\" (Wurst)"));
             Assert.True(Has(s, 1, "Pamięć", "W pamięci gry są nazwy modułów cheatów: killaura, aimassist, triggerbot"));
@@ -210,7 +209,7 @@ namespace DravaTro.Tests
             game.Kill();
             game.WaitForExit();
             File.WriteAllText(Path.Combine(mods, "cheat.bin"), "killaura");
-            StartGame(Dir("game"), "");
+            StartGame(gameDir, "");
             s = ScanUntil(x => Has(x, 0, "Pamięć", "Pojedyncze słowa"));
             Assert.True(Has(s, 0, "Pamięć", "Pojedyncze słowa w pamięci gry (mogą pochodzić z czatu): killaura"));
             Assert.DoesNotContain(s.Findings, f => f.Level > 0 && f.Cat == "Pamięć");
