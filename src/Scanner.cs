@@ -527,7 +527,7 @@ namespace DravaTro
                             if (len < n) break;
                             // Full chunks step back by the longest needle minus one. The longest
                             // needle is 30 bytes, so the step is 1048576 - 29.
-                            off += (n == buf.Length ? n - nd0max(needles, lower) : n);
+                            off += (n == buf.Length ? n - Overlap(needles) : n);
                         }
                     }
                     addr = baseA + size;
@@ -551,10 +551,9 @@ namespace DravaTro
         }
 
         /// <summary>
-        /// Returns the longest needle length minus one. It is recomputed on every call, and the
-        /// lower parameter is not used.
+        /// Returns the longest needle length minus one. It is recomputed on every call.
         /// </summary>
-        private static int nd0max(byte[][] needles, byte[] lower)
+        private static int Overlap(byte[][] needles)
         {
             // overlap so a needle cut at chunk end can still be found
             int m = 0;
