@@ -505,11 +505,10 @@ namespace DravaTro
                                 int k = (a << 8) | b;
                                 a = b;
                                 if (!first[k]) continue;
-                                List<int> cand = byFirst[k];
                                 // A needle that has already been found is skipped, so each needle
                                 // is counted at most once and left reaches zero exactly once per
                                 // needle.
-                                foreach (int s in cand)
+                                foreach (int s in byFirst[k])
                                 {
                                     if (found[s]) continue;
                                     byte[] nd = needles[s];
