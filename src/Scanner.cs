@@ -492,7 +492,7 @@ namespace DravaTro
                         long off = 0;
                         while (off < size && left > 0)
                         {
-                            int n = (int)Math.Min((long)buf.Length, size - off);
+                            int n = (int)Math.Min(buf.Length, size - off);
                             IntPtr got;
                             if (!ReadProcessMemory(h, (IntPtr)(baseA + off), buf, (IntPtr)n, out got)) break;
                             int len = (int)got.ToInt64();
