@@ -461,7 +461,7 @@ namespace DravaTro
             }
             byte[] lower = new byte[256];
             // Folds only A–Z. Non-ASCII bytes are left unchanged, so needles must be plain ASCII.
-            for (int i = 0; i < 256; i++) lower[i] = (byte)(i >= 65 && i <= 90 ? i - 'A' + 'a' : i);
+            for (int i = 0; i < 256; i++) lower[i] = (byte)(i >= 'A' && i <= 'Z' ? i - 'A' + 'a' : i);
             bool[] found = new bool[sigs.Length];
             int left = sigs.Length;
 
